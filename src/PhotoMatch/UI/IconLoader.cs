@@ -27,9 +27,9 @@ namespace RhinoPerspectiveMatch.UI
         /// <summary>
         /// Gets a square PNG icon at the given size.
         /// </summary>
-        public static Bitmap GetIcon(string name, int size = 32, bool? isDark = null)
+        public static Bitmap GetIcon(string name, int iconSize = 32, bool? isDark = null)
         {
-            return GetIcon(name, size, size, isDark);
+            return GetIcon(name, iconSize, iconSize, isDark);
         }
 
         /// <summary>

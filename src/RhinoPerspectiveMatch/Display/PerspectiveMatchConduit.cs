@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using MathD = System.Math;
+using Point = System.Drawing.Point;
 using Rhino.Display;
 using Rhino.Geometry;
 using RhinoPerspectiveMatch.Core;

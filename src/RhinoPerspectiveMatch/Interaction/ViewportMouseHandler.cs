@@ -156,7 +156,7 @@ namespace RhinoPerspectiveMatch.Interaction
                     double outH = clientRect.Height;
                     if (outW > 10 && outH > 10)
                     {
-                        var imageRect = _data.GetImageRect(outW, outH, marginPx: 24);
+                        var imageRect = _data.GetImageRect(outW, outH, padding: 24);
 
                         // ViewportPoint is in absolute desktop coordinates;
                         // subtract the viewport top-left to get widget-relative coords.
@@ -220,7 +220,7 @@ namespace RhinoPerspectiveMatch.Interaction
                 return;
             }
 
-            var imageRect = _data.GetImageRect(outW, outH, marginPx: 24);
+            var imageRect = _data.GetImageRect(outW, outH, padding: 24);
 
             // Active drag
             if (_activeHandle != null && _isLeftDown)

@@ -21,8 +21,8 @@ namespace RhinoPerspectiveMatch.UI
         /// Applies modern styling to an existing Eto Button.
         /// </summary>
         /// <param name="button">The target Eto Button.</param>
-        /// <param name="cornerRadius">Custom pill-rounding radius.</param>
-        public static void ApplyModernStyle(Eto.Forms.Button button, int cornerRadius = 4)
+        /// <param name="cornerRadiusPixels">Custom pill-rounding radius.</param>
+        public static void ApplyModernStyle(Eto.Forms.Button button, int cornerRadiusPixels = 4)
         {
             if (button == null)
             {
@@ -37,7 +37,7 @@ namespace RhinoPerspectiveMatch.UI
 
             try
             {
-                EnsureTemplates(cornerRadius);
+                EnsureTemplates(cornerRadiusPixels);
 
                 // Without a UI, button.Handler is null.
                 var handler = button.Handler;

@@ -158,8 +158,8 @@ namespace RhinoPerspectiveMatch.UI
       Conduit = new PerspectiveMatchConduit(Data);
       MouseHandler = new ViewportMouseHandler(
         Data,
-        onGuidesMoved: OnGuidesMoved,
-        onGuidesDragCompleted: OnGuidesDragCompleted);
+        onGuidesChanged: OnGuidesMoved,
+        onDragCompleted: OnGuidesDragCompleted);
 
       MouseHandler.ActiveHandleChanged += handle =>
       {
@@ -1666,8 +1666,7 @@ namespace RhinoPerspectiveMatch.UI
         view.ActiveViewport,
         Data,
         go.Objects(),
-        _chkAutoRendered.Checked == true,
-        updateRenderedDisplay: true);
+        _chkAutoRendered.Checked == true);
 
       _txtProjectionStatus.Text = result.Message;
       _txtProjectionStatus.TextColor = result.Success
