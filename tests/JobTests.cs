@@ -143,6 +143,7 @@ namespace RhinoPerspectiveMatch.Tests
             Assert.True(Data.ShowInfiniteGuideLines && Data.FixVerticals);
             Assert.False(Data.ShowVerticalHairlines);
             Assert.Equal(0.0, Viewport.CameraDirection.Z, 6);
+            AssertNear(Pixel(Data.Origin), Viewport.WorldToClient(Point3d.Origin));
 
             Run("click Red X Hairlines\nset red X 12\nclick Green Y Hairlines\nset green Y 3");
             Assert.True(Data.ShowXHairlines && Data.ShowYHairlines);
@@ -265,6 +266,7 @@ namespace RhinoPerspectiveMatch.Tests
             string model = Path.Combine(Dir, "model.3dm");
             Run("set Photo Opacity 40\nsave " + model);
             File.Delete(Photo);
+            File.Delete(Path.Combine(Path.GetTempPath(), "PhotoMatch", "cached_background.png"));
             RhinoDoc.Create();
             Run("PhotoMatch");
             Assert.False(Data.IsEnabled);

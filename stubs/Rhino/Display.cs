@@ -244,7 +244,7 @@ namespace Rhino.Display
         protected virtual void DrawOverlay(DrawEventArgs e) { }
     }
 
-    public enum BlendMode { Zero = 0, One = 1, SourceAlpha = 0x0302, OneMinusSourceAlpha = 0x0303 }
+    public enum BlendMode { SourceAlpha = 0x0302, OneMinusSourceAlpha = 0x0303 }
 
     public class DisplayBitmap : IDisposable
     {

@@ -17,8 +17,8 @@ namespace Rhino
 {
     public enum UnitSystem
     {
-        None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5,
-        Microinches = 6, Mils = 7, Inches = 8, Feet = 9, Miles = 10, Nanometers = 13, Yards = 19, Unset = 255
+        Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5,
+        Inches = 8, Feet = 9, Miles = 10, Nanometers = 13, Yards = 19, Unset = 255
     }
 
     public class DocumentEventArgs : EventArgs

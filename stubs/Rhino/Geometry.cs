@@ -18,7 +18,6 @@ namespace Rhino.Geometry
         public bool Equals(Point2d other) => this == other;
         public override bool Equals(object obj) => obj is Point2d p && this == p;
         public override int GetHashCode() => HashCode.Combine(X, Y);
-        public override string ToString() => FormattableString.Invariant($"{X},{Y}");
     }
 
     public struct Vector2d
@@ -48,7 +47,6 @@ namespace Rhino.Geometry
         public static Point3d operator +(Point3d a, Vector3d v) => new Point3d(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator /(Point3d a, double d) => new Point3d(a.X / d, a.Y / d, a.Z / d);
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
     public struct Vector3d
@@ -130,7 +128,7 @@ namespace Rhino.Geometry
         public Point3d Max { get; }
     }
 
-    public enum ComponentIndexType { InvalidType = 0, BrepFace = 3, MeshFace = 11 }
+    public enum ComponentIndexType { InvalidType = 0, BrepFace = 3 }
 
     public struct ComponentIndex
     {
@@ -139,7 +137,7 @@ namespace Rhino.Geometry
         public int Index { get; }
     }
 
-    public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
+    public enum MeshType { Render = 1, Any = 4 }
 
     public abstract class GeometryBase
     {
@@ -387,15 +385,14 @@ namespace Rhino.Render
 
     public class TextureMapping
     {
-        private TextureMapping(Plane plane, Interval dx, Interval dy, Interval dz) { Plane = plane; DX = dx; DY = dy; DZ = dz; }
+        private TextureMapping(Plane plane, Interval dx, Interval dy) { Plane = plane; DX = dx; DY = dy; }
 
         public Plane Plane { get; }
         public Interval DX { get; }
         public Interval DY { get; }
-        public Interval DZ { get; }
 
         public static TextureMapping CreatePlaneMapping(Plane plane, Interval dx, Interval dy, Interval dz, bool capped) =>
-            new TextureMapping(plane, dx, dy, dz);
+            new TextureMapping(plane, dx, dy);
     }
 
     public class RenderSettings

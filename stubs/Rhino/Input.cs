@@ -10,7 +10,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Input
 {
-    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Object = 12 }
+    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Object = 12 }
 
     public static class RhinoGet
     {

@@ -10,7 +10,7 @@ using Rhino.Display;
 
 namespace Rhino.PlugIns
 {
-    public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
+    public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0 }
 
     public abstract class PlugIn
     {
@@ -42,9 +42,9 @@ namespace Rhino.UI
 {
     using Rhino.PlugIns;
 
-    public enum PanelType { PerDoc = 0, System = 1 }
+    public enum PanelType { System = 1 }
 
-    public enum ShowPanelReason { Show = 0, ShowOnDeactivate = 1 }
+    public enum ShowPanelReason { Show = 0 }
 
     public interface IPanel
     {
