@@ -99,11 +99,10 @@ namespace Rhino.Input.Custom
             {
                 string[] parts = token.Split(':');
                 var rhinoObject = Guid.TryParse(parts[0], out var id) ? doc?.Objects.FindId(id) : null;
-                bool isFace = parts.Length == 2 && rhinoObject?.Geometry is Brep brep && SubObjectSelect
-                    && int.TryParse(parts[1], out int faceIndex) && faceIndex >= 0 && faceIndex < brep.Faces.Count;
+                int face = parts.Length == 2 && SubObjectSelect && int.TryParse(parts[1], out int f) ? f : -1;
+                bool isFace = face >= 0 && rhinoObject?.Geometry is Brep brep && face < brep.Faces.Count;
                 if (rhinoObject == null || !Accepts(rhinoObject.Geometry, isFace)) continue;
-                var index = isFace ? new ComponentIndex(ComponentIndexType.BrepFace, int.Parse(parts[1])) : new ComponentIndex(ComponentIndexType.InvalidType, -1);
-                _objects.Add(new ObjRef(rhinoObject, index));
+                _objects.Add(new ObjRef(rhinoObject, new ComponentIndex(isFace ? ComponentIndexType.BrepFace : ComponentIndexType.InvalidType, isFace ? face : -1)));
             }
             if (maximumNumber > 0 && _objects.Count > maximumNumber) _objects.RemoveRange(maximumNumber, _objects.Count - maximumNumber);
             return _result = _objects.Count >= Math.Max(1, minimumNumber) ? GetResult.Object : GetResult.Nothing;
