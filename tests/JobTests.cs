@@ -266,7 +266,8 @@ namespace RhinoPerspectiveMatch.Tests
             string model = Path.Combine(Dir, "model.3dm");
             Run("set Photo Opacity 40\nsave " + model);
             File.Delete(Photo);
-            File.Delete(Path.Combine(Path.GetTempPath(), "PhotoMatch", "cached_background.png"));
+            string cached = Path.Combine(Path.GetTempPath(), "PhotoMatch", "cached_background.png");
+            if (File.Exists(cached)) File.Delete(cached);
             RhinoDoc.Create();
             Run("PhotoMatch");
             Assert.False(Data.IsEnabled);
