@@ -33,7 +33,7 @@ namespace RhinoPerspectiveMatch.Tests
             AssertNear(Pixel(Data.Origin), Viewport.WorldToClient(Point3d.Origin));
             Assert.Contains(Photo, Doc.Strings.GetValue("PhotoMatch", "Settings"));
         }
-    
+
         [Fact]
         public void ActiveOpacityAndShowPhotoDriveTheOverlay()
         {

@@ -472,7 +472,7 @@ namespace Rhino.DocObjects.Tables
 
         public int Count => _names.Count;
 
-        /// <summary>Saves the camera of the viewport with that id under the name; -1 when no viewport has it.</summary>
+        /// <summary>Records a named view of the viewport with that id (the name only); -1 when no viewport has it.</summary>
         public int Add(string name, Guid viewportId)
         {
             if (!_doc.Views.Any(v => v.ActiveViewport.Id == viewportId)) return -1;
