@@ -225,7 +225,11 @@ namespace RhinoPerspectiveMatch.Tests
                 var center = face.PointAt(face.Domain(0).Max / 2, face.Domain(1).Max / 2);
                 bool seen = plane.ZAxis * (Viewport.CameraLocation - center) > 0;
                 Assert.Equal(seen, face.MaterialChannelIndex > 0);
-                if (seen) facing++;
+                if (!seen) continue;
+                facing++;
+                var texture = Enumerable.Range(0, Doc.Materials.Count).Select(k => Doc.Materials[k]).First(m => m.Name.EndsWith("_F" + i)).GetBitmapTexture();
+                var mapping = Doc.Objects.FindId(id).GetTextureMapping(texture.MappingChannelId);
+                Assert.True(mapping.Plane.ZAxis * plane.ZAxis > 0.999, $"face {i} reads the mapping of another face");
             }
             Assert.InRange(facing, 1, 3);
             Assert.Contains($"onto {facing} face(s)", output);

@@ -327,6 +327,7 @@ namespace Rhino.DocObjects
     public class Texture
     {
         public string FileName { get; set; }
+        public int MappingChannelId { get; set; } = 1;
     }
 
     public class Material
@@ -338,9 +339,11 @@ namespace Rhino.DocObjects
         public Guid Id { get; } = Guid.NewGuid();
         public bool CommitChanges() => true;
 
-        public bool SetBitmapTexture(string filename)
+        public bool SetBitmapTexture(string filename) => SetBitmapTexture(new Texture { FileName = filename });
+
+        public bool SetBitmapTexture(Texture texture)
         {
-            _bitmapTexture = new Texture { FileName = filename };
+            _bitmapTexture = texture;
             return true;
         }
 

@@ -443,7 +443,7 @@ public static class TextureProjector
             int extractedMatIdx = doc.Materials.Add();
             var extractedMat = doc.Materials[extractedMatIdx];
             extractedMat.Name = $"PhotoMatch_{baseName}_F{fIdx}";
-            extractedMat.SetBitmapTexture(outPngPath);
+            extractedMat.SetBitmapTexture(new Texture { FileName = outPngPath, MappingChannelId = channelId });
             extractedMat.CommitChanges();
 
             if (extractSurfaces)
