@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using MathD = System.Math;
 using Point = System.Drawing.Point;
 using Rhino.Display;
 using Rhino.Geometry;
@@ -263,7 +262,7 @@ namespace RhinoPerspectiveMatch.Display
 
             Color colorO_Handle = _data.LockZGuides ? Color.FromArgb(160, 140, 100) : Color.Gold;
 
-            // 5.1 X-AXIS (SOLID RED)
+            // X-AXIS (SOLID RED)
             Point x1a = ToScreenPt(_data.X1A);
             Point x1b = ToScreenPt(_data.X1B);
             Point x2a = ToScreenPt(_data.X2A);
@@ -282,7 +281,7 @@ namespace RhinoPerspectiveMatch.Display
             dp.Draw2dText(_data.LockXGuides ? "X1 [Locked]" : "X1", colorX_Guide, new Point2d(x1a.X - (_data.LockXGuides ? 65 : 22), x1a.Y - 8), false, 11);
             dp.Draw2dText(_data.LockXGuides ? "X2 [Locked]" : "X2", colorX_Guide, new Point2d(x2a.X - (_data.LockXGuides ? 65 : 22), x2a.Y - 8), false, 11);
 
-            // 5.2 Y-AXIS (SOLID GREEN)
+            // Y-AXIS (SOLID GREEN)
             Point y1a = ToScreenPt(_data.Y1A);
             Point y1b = ToScreenPt(_data.Y1B);
             Point y2a = ToScreenPt(_data.Y2A);
@@ -300,7 +299,7 @@ namespace RhinoPerspectiveMatch.Display
             dp.Draw2dText(_data.LockYGuides ? "Y1 [Locked]" : "Y1", colorY_Guide, new Point2d(y1b.X + 8, y1b.Y - 8), false, 11);
             dp.Draw2dText(_data.LockYGuides ? "Y2 [Locked]" : "Y2", colorY_Guide, new Point2d(y2b.X + 8, y2b.Y - 8), false, 11);
 
-            // 5.3 Z-AXIS (SOLID BLUE) - Only in 3-Point mode
+            // Z-AXIS (SOLID BLUE) - Only in 3-Point mode
             bool is3Point = _data.Mode == "3point";
             if (is3Point)
             {
@@ -325,12 +324,12 @@ namespace RhinoPerspectiveMatch.Display
                 dp.Draw2dText(_data.LockZGuides ? "Z2 [Locked]" : "Z2", colorZ_Guide, new Point2d(z2a.X - 10, z2a.Y - 18), false, 11);
             }
 
-            // 5.4 HORIZON LINE
+            // HORIZON LINE
             if (solved.HorizonA != Point2d.Origin && solved.HorizonB != Point2d.Origin)
             {
                 double dx = solved.HorizonB.X - solved.HorizonA.X;
                 double dy = solved.HorizonB.Y - solved.HorizonA.Y;
-                if (MathD.Abs(dx) > 0.0001)
+                if (Math.Abs(dx) > 0.0001)
                 {
                     double slope = dy / dx;
                     double leftY = solved.HorizonA.Y - slope * solved.HorizonA.X;
@@ -378,7 +377,7 @@ namespace RhinoPerspectiveMatch.Display
                     {
                         double vx = solved.VanishingZ.X - px;
                         double vy = solved.VanishingZ.Y - cY;
-                        double vLen = MathD.Sqrt(vx * vx + vy * vy);
+                        double vLen = Math.Sqrt(vx * vx + vy * vy);
                         if (vLen > 0.0001)
                         {
                             dirDx = vx / vLen;
@@ -386,7 +385,7 @@ namespace RhinoPerspectiveMatch.Display
                         }
                     }
 
-                    if (MathD.Abs(dirDy) > 1e-5)
+                    if (Math.Abs(dirDy) > 1e-5)
                     {
                         double tParam1 = (tY - cY) / dirDy;
                         double xTop = px + tParam1 * dirDx;
@@ -419,7 +418,7 @@ namespace RhinoPerspectiveMatch.Display
                     {
                         double vx = cX - solved.VanishingX.X;
                         double vy = py - solved.VanishingX.Y;
-                        double vLen = MathD.Sqrt(vx * vx + vy * vy);
+                        double vLen = Math.Sqrt(vx * vx + vy * vy);
                         if (vLen > 0.0001)
                         {
                             dirDx = vx / vLen;
@@ -452,7 +451,7 @@ namespace RhinoPerspectiveMatch.Display
                     {
                         double vx = cX - solved.VanishingY.X;
                         double vy = py - solved.VanishingY.Y;
-                        double vLen = MathD.Sqrt(vx * vx + vy * vy);
+                        double vLen = Math.Sqrt(vx * vx + vy * vy);
                         if (vLen > 0.0001)
                         {
                             dirDx = vx / vLen;
@@ -467,7 +466,7 @@ namespace RhinoPerspectiveMatch.Display
                 }
             }
 
-            // 5.5 DRAW INTERACTIVE HANDLES
+            // DRAW INTERACTIVE HANDLES
             int handleR = 7;
             DrawHandleDot(dp, ToScreenPt(_data.X1A), colorX_Handle, colorX_Stroke, handleR);
             DrawHandleDot(dp, ToScreenPt(_data.X1B), colorX_Handle, colorX_Stroke, handleR);
@@ -492,7 +491,7 @@ namespace RhinoPerspectiveMatch.Display
             DrawHandleDot(dp, oPt, colO, colorO_Handle, 8);
             dp.Draw2dText(_data.LockZGuides ? "Origin [Locked]" : "Origin [0,0,0]", colO, new Point2d(oPt.X + 12, oPt.Y - 8), false, 12);
 
-            // 5.6 ORIGIN AXIS ARROWS (+X, +Y, +Z)
+            // ORIGIN AXIS ARROWS (+X, +Y, +Z)
             double axisLen = 46.0;
             double axXDirX = solved.ScreenXDir.X;
             double axXDirY = solved.ScreenXDir.Y;
@@ -508,7 +507,7 @@ namespace RhinoPerspectiveMatch.Display
 
             double axZDirX = solved.ScreenZDir.X;
             double axZDirY = solved.ScreenZDir.Y;
-            double extZ = MathD.Max(w, h) * 1.5; // Extend safely past viewport bounds
+            double extZ = Math.Max(w, h) * 1.5; // Extend safely past viewport bounds
             double backLen = 140.0;
             
             Point ptZDeep = new Point((int)Math.Round(oPt.X + axZDirX * extZ), (int)Math.Round(oPt.Y + axZDirY * extZ));
@@ -520,7 +519,7 @@ namespace RhinoPerspectiveMatch.Display
             DrawGuideLine(dp, oPt, ptZDeep, colorZ_Guide, thickZAxis); // Solid blue depth axis
             DrawGuideLine(dp, oPt, ptZBack, Color.FromArgb(120, 0, 115, 255), 2); // Fading blue back tail
 
-            double labelZT = MathD.Min(220.0, MathD.Max(70.0, oPt.Y - 30.0));
+            double labelZT = Math.Min(220.0, Math.Max(70.0, oPt.Y - 30.0));
             var ptZLabel = new Point((int)Math.Round(oPt.X + axZDirX * labelZT), (int)Math.Round(oPt.Y + axZDirY * labelZT));
             dp.Draw2dText(_data.LockZGuides ? "+Z [Locked]" : "+Z", colorZ_Guide, new Point2d(ptZLabel.X + (axZDirX >= 0 ? 8 : -22), ptZLabel.Y - 8), false, 12);
 
@@ -604,7 +603,7 @@ namespace RhinoPerspectiveMatch.Display
             // Draw connector line from point to loupe boundary
             double dxL = lx - sx;
             double dyL = ly - sy;
-            double distL = MathD.Sqrt(dxL * dxL + dyL * dyL);
+            double distL = Math.Sqrt(dxL * dxL + dyL * dyL);
             if (distL > loupeR)
             {
                 double tx = lx - (dxL / distL) * loupeR;
@@ -817,21 +816,21 @@ namespace RhinoPerspectiveMatch.Display
             p2 = Rhino.Geometry.Point2d.Origin;
             double tMin = -1e9, tMax = 1e9;
 
-            if (MathD.Abs(dx) > 1e-9)
+            if (Math.Abs(dx) > 1e-9)
             {
                 double t1 = (left - ax) / dx;
                 double t2 = (right - ax) / dx;
-                tMin = MathD.Max(tMin, MathD.Min(t1, t2));
-                tMax = MathD.Min(tMax, MathD.Max(t1, t2));
+                tMin = Math.Max(tMin, Math.Min(t1, t2));
+                tMax = Math.Min(tMax, Math.Max(t1, t2));
             }
             else if (ax < left || ax > right) return false;
 
-            if (MathD.Abs(dy) > 1e-9)
+            if (Math.Abs(dy) > 1e-9)
             {
                 double t1 = (top - ay) / dy;
                 double t2 = (bottom - ay) / dy;
-                tMin = MathD.Max(tMin, MathD.Min(t1, t2));
-                tMax = MathD.Min(tMax, MathD.Max(t1, t2));
+                tMin = Math.Max(tMin, Math.Min(t1, t2));
+                tMax = Math.Min(tMax, Math.Max(t1, t2));
             }
             else if (ay < top || ay > bottom) return false;
 
@@ -848,7 +847,7 @@ namespace RhinoPerspectiveMatch.Display
         {
             double dx = p2.X - p1.X;
             double dy = p2.Y - p1.Y;
-            double len = MathD.Sqrt(dx * dx + dy * dy);
+            double len = Math.Sqrt(dx * dx + dy * dy);
             if (len < 1.0) return;
 
             double step = dotLength + gapLength;
@@ -859,7 +858,7 @@ namespace RhinoPerspectiveMatch.Display
             while (t < len)
             {
                 double t1 = t;
-                double t2 = MathD.Min(t + dotLength, len);
+                double t2 = Math.Min(t + dotLength, len);
 
                 var dp1 = new Point((int)Math.Round(p1.X + t1 * ux), (int)Math.Round(p1.Y + t1 * uy));
                 var dp2 = new Point((int)Math.Round(p1.X + t2 * ux), (int)Math.Round(p1.Y + t2 * uy));
@@ -874,7 +873,7 @@ namespace RhinoPerspectiveMatch.Display
             double dx = ptB.X - ptA.X;
             double dy = ptB.Y - ptA.Y;
 
-            if (MathD.Abs(dx) < 0.000001 && MathD.Abs(dy) < 0.000001) return;
+            if (Math.Abs(dx) < 0.000001 && Math.Abs(dy) < 0.000001) return;
 
             if (ClipLineToRect(ptA.X, ptA.Y, dx, dy, 0, 0, w, h, out var clippedP1, out var clippedP2))
             {
