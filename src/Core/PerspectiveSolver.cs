@@ -296,11 +296,11 @@ namespace RhinoPerspectiveMatch.Core
             res.YawDeg = yaw * 180.0 / Math.PI;
 
             // Calculate Roll
-            var rightHorizontalVec = Vector3d.ZAxis - fwd * (Vector3d.ZAxis * fwd);
-            if (rightHorizontalVec.Unitize())
+            var levelUpVec = Vector3d.ZAxis - fwd * (Vector3d.ZAxis * fwd);
+            if (levelUpVec.Unitize())
             {
-                var crossVec = Vector3d.CrossProduct(fwd, rightHorizontalVec);
-                double cosTheta = Math.Clamp(rightHorizontalVec * upV, -1.0, 1.0);
+                var crossVec = Vector3d.CrossProduct(fwd, levelUpVec);
+                double cosTheta = Math.Clamp(levelUpVec * upV, -1.0, 1.0);
                 double sinTheta = crossVec * upV;
                 double rollRad = Math.Atan2(sinTheta, cosTheta);
                 res.RollDeg = rollRad * 180.0 / Math.PI;

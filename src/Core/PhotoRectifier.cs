@@ -78,7 +78,7 @@ namespace RhinoPerspectiveMatch.Core
                                 }
 
                                 double kScale = fPx / denom;
-                                double originY = vanY - kScale * (-dyOut * cosP + fPx * sinP);
+                                double yIn = vanY - kScale * (-dyOut * cosP + fPx * sinP);
 
                                 for (int xOut = 0; xOut < w; xOut++)
                                 {
@@ -88,12 +88,12 @@ namespace RhinoPerspectiveMatch.Core
                                     int outOffset = xOut * 4;
 
                                     // Apply bilinear interpolation to get smooth and clean textures
-                                    if (xIn >= 0 && xIn < w - 1 && originY >= 0 && originY < h - 1)
+                                    if (xIn >= 0 && xIn < w - 1 && yIn >= 0 && yIn < h - 1)
                                     {
                                         int x0 = (int)xIn;
-                                        int y0 = (int)originY;
+                                        int y0 = (int)yIn;
                                         double wx = xIn - x0;
-                                        double wy = originY - y0;
+                                        double wy = yIn - y0;
 
                                         double w00 = (1.0 - wx) * (1.0 - wy);
                                         double w10 = wx * (1.0 - wy);

@@ -440,11 +440,11 @@ public static class TextureProjector
 
             int channelId = extractSurfaces ? 1 : nextChannelId++;
 
-            int extractedMatIdx = doc.Materials.Add();
-            var extractedMat = doc.Materials[extractedMatIdx];
-            extractedMat.Name = $"PhotoMatch_{baseName}_F{fIdx}";
-            extractedMat.SetBitmapTexture(new Texture { FileName = outPngPath, MappingChannelId = channelId });
-            extractedMat.CommitChanges();
+            int faceMatIdx = doc.Materials.Add();
+            var faceMat = doc.Materials[faceMatIdx];
+            faceMat.Name = $"PhotoMatch_{baseName}_F{fIdx}";
+            faceMat.SetBitmapTexture(new Texture { FileName = outPngPath, MappingChannelId = channelId });
+            faceMat.CommitChanges();
 
             if (extractSurfaces)
             {
@@ -459,7 +459,7 @@ public static class TextureProjector
 
                     var attrs = new ObjectAttributes
                     {
-                        MaterialIndex = extractedMatIdx,
+                        MaterialIndex = faceMatIdx,
                         MaterialSource = ObjectMaterialSource.MaterialFromObject
                     };
                     var newObjId = doc.Objects.AddBrep(extractedFaceBrep, attrs);
@@ -477,7 +477,7 @@ public static class TextureProjector
             }
 
             var workingMat = doc.Materials[baseMatIdx];
-            int matChannelIndex = workingMat.MaterialChannelIndexFromId(extractedMat.Id, true);
+            int matChannelIndex = workingMat.MaterialChannelIndexFromId(faceMat.Id, true);
             workingMat.CommitChanges();
 
             brepCopy.Faces[fIdx].MaterialChannelIndex = matChannelIndex;
@@ -528,11 +528,11 @@ public static class TextureProjector
             if (n.Unitize()) return n;
         }
 
-        var pts = ComputePolygonNormal(facePts);
-        if (pts.Unitize())
+        var polygonNormal = ComputePolygonNormal(facePts);
+        if (polygonNormal.Unitize())
         {
-            if (face.OrientationIsReversed) pts = -pts;
-            return pts;
+            if (face.OrientationIsReversed) polygonNormal = -polygonNormal;
+            return polygonNormal;
         }
 
         return Vector3d.ZAxis;

@@ -145,18 +145,18 @@ namespace RhinoPerspectiveMatch.UI
                 }
 
                 // Workspace fallback path
-                string customerDir = @"D:\RhinoPlugins\RhinoPerspectiveMatch\Resources\Icons";
-                if (Directory.Exists(customerDir))
+                string workspaceDir = @"D:\RhinoPlugins\RhinoPerspectiveMatch\Resources\Icons";
+                if (Directory.Exists(workspaceDir))
                 {
                     foreach (string candidate in candidates)
                     {
-                        string diskPath = Path.Combine(customerDir, folder, candidate);
+                        string diskPath = Path.Combine(workspaceDir, folder, candidate);
                         if (File.Exists(diskPath))
                         {
                             return new Bitmap(diskPath);
                         }
 
-                        string fallbackDiskPath = Path.Combine(customerDir, candidate);
+                        string fallbackDiskPath = Path.Combine(workspaceDir, candidate);
                         if (File.Exists(fallbackDiskPath))
                         {
                             return new Bitmap(fallbackDiskPath);

@@ -1499,7 +1499,7 @@ namespace RhinoPerspectiveMatch.UI
         return;
       }
 
-      var frustum = Data.GetImageRect(viewportWidth, viewportHeight, 24.0);
+      var imageRect = Data.GetImageRect(viewportWidth, viewportHeight, 24.0);
       string originalPath = !string.IsNullOrEmpty(Data.OriginalImagePath) && System.IO.File.Exists(Data.OriginalImagePath)
           ? Data.OriginalImagePath
           : sourcePath;
@@ -1508,7 +1508,7 @@ namespace RhinoPerspectiveMatch.UI
           originalPath,
           solved.PitchDeg,
           solved.FocalLengthPixels,
-          frustum.Width,
+          imageRect.Width,
           out string msg
       );
 
