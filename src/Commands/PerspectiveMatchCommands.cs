@@ -116,7 +116,6 @@ namespace RhinoPerspectiveMatch.Commands
             go.AddOptionToggle("ExtractSurfaces", ref extractSurfaces);
 
             GetResult res;
-            TextureProjector.ProjectionResult projectionResult;
             while (true)
             {
                 res = go.GetMultiple(1, 0);
@@ -135,7 +134,7 @@ namespace RhinoPerspectiveMatch.Commands
             }
 
             // Execute projection
-            projectionResult = TextureProjector.ProjectTexturesOntoSelection(
+            var projectionResult = TextureProjector.ProjectTexturesOntoSelection(
                 doc,
                 viewport,
                 panel.Data,

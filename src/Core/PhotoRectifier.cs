@@ -30,7 +30,7 @@ namespace RhinoPerspectiveMatch.Core
                     int h = src.Height;
 
                     // Normalize camera focal length from viewport pixels to full-res photo pixels
-                    double viewToImg = viewportImageWidth > 10 ? (double)w / viewportImageWidth : 1.0;
+                    double viewToImg = viewportImageWidth > 10 ? w / viewportImageWidth : 1.0;
                     double fPx = focalLengthPx * viewToImg;
                     if (fPx < 50) fPx = Math.Max(w, h);
 

@@ -74,7 +74,7 @@ namespace RhinoPerspectiveMatch.Scale
                 }
                 catch (Exception ex)
                 {
-                    RhinoApp.WriteLine($"Scale calibration error: " + ex.Message);
+                    RhinoApp.WriteLine("Scale calibration error: " + ex.Message);
                     return false;
                 }
                 finally

@@ -203,8 +203,8 @@ namespace RhinoPerspectiveMatch.UI
                           : (axisLetter == "Y" ? (dark ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(45, 200, 105)) : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(46, 125, 50)))
                           : (axisLetter == "Z" ? (dark ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(60, 145, 255)) : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(25, 118, 210))) : iconBrush)));
 
-                    ((System.Windows.Freezable)iconBrush).Freeze();
-                    ((System.Windows.Freezable)letterBrush).Freeze();
+                    iconBrush.Freeze();
+                    letterBrush.Freeze();
 
                     var symbolFont = new System.Windows.Media.FontFamily("Segoe UI Symbol, Segoe UI");
                     var textFont = new System.Windows.Media.FontFamily("Segoe UI");
@@ -281,9 +281,9 @@ namespace RhinoPerspectiveMatch.UI
                         yBrush    = dark ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(45, 200, 105)) : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(46, 125, 50));
                     }
 
-                    ((System.Windows.Freezable)iconBrush).Freeze();
-                    ((System.Windows.Freezable)xBrush).Freeze();
-                    ((System.Windows.Freezable)yBrush).Freeze();
+                    iconBrush.Freeze();
+                    xBrush.Freeze();
+                    yBrush.Freeze();
 
                     var symbolFont = new System.Windows.Media.FontFamily("Segoe UI Symbol, Segoe UI");
                     var textFont = new System.Windows.Media.FontFamily("Segoe UI");

@@ -1452,12 +1452,11 @@ namespace RhinoPerspectiveMatch.UI
         MouseHandler.Enabled = true;
 
         // Set Rhino output pixel dimensions to match photo resolution
-        var photoDoc = RhinoDoc.ActiveDoc;
-        if (photoDoc != null && Data.ImageWidth > 0 && Data.ImageHeight > 0)
+        if (doc != null && Data.ImageWidth > 0 && Data.ImageHeight > 0)
         {
           try
           {
-            photoDoc.RenderSettings.ImageSize = new System.Drawing.Size(Data.ImageWidth, Data.ImageHeight);
+            doc.RenderSettings.ImageSize = new System.Drawing.Size(Data.ImageWidth, Data.ImageHeight);
           }
           catch { }
         }

@@ -208,7 +208,7 @@ namespace RhinoPerspectiveMatch.UI
         {
             if (MaxValue <= MinValue) return MinValue;
 
-            double fraction = Math.Clamp((double)x / Math.Max(1f, (float)_track.Width), 0.0, 1.0);
+            double fraction = Math.Clamp((double)x / Math.Max(1f, _track.Width), 0.0, 1.0);
             double val = MinValue + fraction * (MaxValue - MinValue);
 
             if (Step > 0)
