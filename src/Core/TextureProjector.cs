@@ -466,7 +466,7 @@ public static class TextureProjector
                     var newObj = doc.Objects.FindId(newObjId);
                     if (newObj != null)
                     {
-                        newObj.SetTextureMapping(1, mapping, Transform.Identity);
+                        newObj.SetTextureMapping(channelId, mapping, Transform.Identity);
                         newObj.CommitChanges();
                     }
                     modifiedObjects.Add(newObjId);
