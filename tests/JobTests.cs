@@ -270,8 +270,6 @@ namespace RhinoPerspectiveMatch.Tests
             string model = Path.Combine(Dir, "model.3dm");
             Run("set Photo Opacity 40\nsave " + model);
             File.Delete(Photo);
-            string cached = Path.Combine(Path.GetTempPath(), "PhotoMatch", "cached_background.png");
-            if (File.Exists(cached)) File.Delete(cached);
             RhinoDoc.Create();
             Run("PhotoMatch");
             Assert.False(Data.IsEnabled);
@@ -282,6 +280,13 @@ namespace RhinoPerspectiveMatch.Tests
             Assert.True(File.Exists(Data.ImagePath));
             Assert.Equal((400, 300), (Data.ImageWidth, Data.ImageHeight));
             AssertNear(Pixel(Data.Origin), Viewport.WorldToClient(Point3d.Origin));
+
+            string malformed = Path.Combine(Dir, "malformed.3dm");
+            File.WriteAllText(malformed, System.Text.Json.JsonSerializer.Serialize(new System.Collections.Generic.Dictionary<string, string> { ["PhotoMatch\\Settings"] = "{\"enabled\": tru" }));
+            string output = Run("open " + malformed);
+            Assert.Contains("Error loading state from document", output);
+            Assert.DoesNotContain("Restored", output);
+            Assert.Equal("{\"enabled\": tru", Doc.Strings.GetValue("PhotoMatch", "Settings"));
         }
 
         [Fact]

@@ -23,6 +23,7 @@ namespace RhinoPerspectiveMatch.Tests
             Assert.False(solved.IsValid);
             Assert.Equal("Lines nearly parallel (adjust guides)", solved.StatusMessage);
             Assert.Equal((0.0, -30.0, 2.0), (solved.EyePoint.X, solved.EyePoint.Y, solved.EyePoint.Z));
+            Assert.Equal(24.0 / (2.0 * Math.Tan(solved.FovDeg * Math.PI / 360.0)), solved.FocalLength35mm, 6);
         }
 
         [Fact]
@@ -104,6 +105,19 @@ namespace RhinoPerspectiveMatch.Tests
             Assert.Equal(50, data.VerticalHairlinesCount);
             Assert.Equal(7, data.XHairlinesCount);
             Assert.Equal("2point", data.Mode);
+        }
+
+        [Fact]
+        public void RestoringTwoMissingPhotosKeepsEachImage()
+        {
+            var first = new PerspectiveMatchData();
+            var second = new PerspectiveMatchData();
+
+            first.FromJson("{\"image_path\": \"/nowhere/a.png\", \"image_b64\": \"AQID\"}");
+            second.FromJson("{\"image_path\": \"/nowhere/b.png\", \"image_b64\": \"BAU=\"}");
+
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(first.ImagePath));
+            Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(second.ImagePath));
         }
 
         [Fact]

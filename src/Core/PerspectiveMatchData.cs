@@ -273,7 +273,7 @@ namespace RhinoPerspectiveMatch.Core
                     {
                         string tempDir = Path.Combine(Path.GetTempPath(), "PhotoMatch");
                         Directory.CreateDirectory(tempDir);
-                        string fileName = Path.Combine(tempDir, "cached_background.png");
+                        string fileName = Path.Combine(tempDir, "cached_background_" + Guid.NewGuid().ToString("N") + ".png");
 
                         byte[] bytes = Convert.FromBase64String(ImageBase64);
                         File.WriteAllBytes(fileName, bytes);
@@ -409,8 +409,9 @@ namespace RhinoPerspectiveMatch.Core
 
                 RestoreFromBase64IfNeeded();
             }
-            catch
+            catch (JsonException ex)
             {
+                throw new InvalidDataException("Stored settings could not be read: " + ex.Message, ex);
             }
         }
     }

@@ -445,7 +445,7 @@ namespace RhinoPerspectiveMatch.Core
         private static SolvedCameraParams Fallback(SolvedCameraParams res, PerspectiveMatchData data)
         {
             res.IsValid = false;
-            res.FocalLength35mm = 35.0;
+            res.FocalLength35mm = 24.0 / (2.0 * Math.Tan(45.0 * Math.PI / 360.0));
             res.FovDeg = 45.0;
             res.FocalLengthPixels = 1000.0;
             res.CameraAngleRad = 0.5;

@@ -42,7 +42,7 @@ namespace RhinoPerspectiveMatch.Core
                     double cy = h * 0.5;
                     double vanY = cy + fPx * Math.Tan(p);
 
-                    var dest = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+                    using var dest = new Bitmap(w, h, PixelFormat.Format32bppArgb);
 
                     // Lock bits for high-performance pixel processing
                     BitmapData srcData = src.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
