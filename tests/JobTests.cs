@@ -32,6 +32,9 @@ namespace RhinoPerspectiveMatch.Tests
             Assert.NotNull(Panel.Children.OfType<Eto.Forms.ImageView>().Single().Image);
             AssertNear(Pixel(Data.Origin), Viewport.WorldToClient(Point3d.Origin));
             Assert.Contains(Photo, Doc.Strings.GetValue("PhotoMatch", "Settings"));
+
+            Run("click Open Photograph\n" + Path.Combine(Dir, "missing.png"));
+            Assert.Equal((0, 0), (Data.ImageWidth, Data.ImageHeight));
         }
 
         [Fact]

@@ -77,6 +77,8 @@ namespace RhinoPerspectiveMatch.Display
             _sourceBitmap?.Dispose();
             _sourceBitmap = null;
             _loadedImagePath = path;
+            _data.ImageWidth = 0;
+            _data.ImageHeight = 0;
             _cachedOpacity = -1.0;
             _cachedWidth = 0;
             _cachedHeight = 0;
@@ -353,7 +355,7 @@ namespace RhinoPerspectiveMatch.Display
                     }
 
                     DrawGuideLine(dp, ptLeft, ptRight, colLevel, thickLevel);
-                    dp.Draw2dText(levelLabel, colLevel, new Point2d(15, Math.Clamp(leftY - 16, 10, h - 20)), false, 10);
+                    dp.Draw2dText(levelLabel, colLevel, new Point2d(15, Math.Clamp(leftY - 16, 10, Math.Max(10, h - 20))), false, 10);
                 }
             }
 
