@@ -311,14 +311,23 @@ namespace RhinoPerspectiveMatch.Tests
         public void ThemeFollowsRhinosDarkMode()
         {
             bool dark = Rhino.Runtime.HostUtils.RunningInDarkMode;
+            var box = new RhinoPerspectiveMatch.UI.CollapsibleGroupBox("Disposed");
+            var slider = new RhinoPerspectiveMatch.UI.RhinoStyleSlider();
+            slider.StartEdit();
+            var disposed = new[] { box.Content, slider.Content };
+            box.Dispose();
+            slider.Dispose();
+            var colors = disposed.Select(c => c.BackgroundColor).ToArray();
             try
             {
                 Rhino.Runtime.HostUtils.RunningInDarkMode = true;
                 RhinoApp.RaiseIdle();
                 Assert.Equal(Eto.Drawing.Color.FromArgb(53, 55, 62), Panel.BackgroundColor);
+                Assert.Equal(colors, disposed.Select(c => c.BackgroundColor));
                 Rhino.Runtime.HostUtils.RunningInDarkMode = false;
                 RhinoApp.RaiseIdle();
                 Assert.Equal(Eto.Drawing.Color.FromArgb(236, 238, 243), Panel.BackgroundColor);
+                Assert.Equal(colors, disposed.Select(c => c.BackgroundColor));
             }
             finally
             {

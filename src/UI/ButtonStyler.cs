@@ -12,6 +12,7 @@ namespace RhinoPerspectiveMatch.UI
         private static object _darkTemplate;
         private static object _lightTemplate;
         private static bool _initialized = false;
+        private static int _cornerRadius;
         private static readonly object _lock = new object();
         private static readonly System.Reflection.PropertyInfo ControlProp = 
             typeof(Eto.Forms.Control).Assembly.GetType("Eto.Wpf.Forms.Controls.ButtonHandler")
@@ -385,14 +386,14 @@ namespace RhinoPerspectiveMatch.UI
 
         private static void EnsureTemplates(int cornerRadius)
         {
-            if (_initialized)
+            if (_initialized && _cornerRadius == cornerRadius)
             {
                 return;
             }
 
             lock (_lock)
             {
-                if (_initialized)
+                if (_initialized && _cornerRadius == cornerRadius)
                 {
                     return;
                 }
@@ -423,6 +424,7 @@ namespace RhinoPerspectiveMatch.UI
                 finally
                 {
                     _initialized = true;
+                    _cornerRadius = cornerRadius;
                 }
             }
         }

@@ -90,6 +90,15 @@ namespace RhinoPerspectiveMatch.UI
             PerspectiveTheme.ThemeChanged += ApplyTheme;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                PerspectiveTheme.ThemeChanged -= ApplyTheme;
+            }
+            base.Dispose(disposing);
+        }
+
         public void ApplyTheme()
         {
             if (_titleLabel != null) _titleLabel.TextColor = PerspectiveTheme.CollapsibleHeaderText;

@@ -59,6 +59,7 @@ namespace RhinoPerspectiveMatch.UI
             {
                 // Scale bitmap smoothly to exact requested size
                 outputBitmap = new Bitmap(masterBitmap, width, height, ImageInterpolation.High);
+                masterBitmap.Dispose();
             }
 
             _bitmapCache[cacheKey] = outputBitmap;

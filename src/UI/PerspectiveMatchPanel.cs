@@ -2622,5 +2622,14 @@ namespace RhinoPerspectiveMatch.UI
         ClearWallpaper();
       }
     }
+
+    protected override void Dispose(bool disposing)
+    {
+      if (disposing)
+      {
+        PerspectiveTheme.ThemeChanged -= ApplyTheme;
+      }
+      base.Dispose(disposing);
+    }
   }
 }

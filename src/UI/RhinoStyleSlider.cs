@@ -109,11 +109,7 @@ namespace RhinoPerspectiveMatch.UI
 
             Content = _track;
 
-            PerspectiveTheme.ThemeChanged += () =>
-            {
-                ApplyTheme();
-                _track.Invalidate();
-            };
+            PerspectiveTheme.ThemeChanged += OnThemeChanged;
             ApplyTheme();
         }
 
@@ -121,9 +117,16 @@ namespace RhinoPerspectiveMatch.UI
         {
             if (disposing)
             {
+                PerspectiveTheme.ThemeChanged -= OnThemeChanged;
                 _track.Dispose();
             }
             base.Dispose(disposing);
+        }
+
+        private void OnThemeChanged()
+        {
+            ApplyTheme();
+            _track.Invalidate();
         }
 
         private void ApplyTheme()
@@ -297,11 +300,14 @@ namespace RhinoPerspectiveMatch.UI
                 {
                     _isPendingSingleClick = false;
                     _parent.Value = _parent.ValueFromX(_pendingClickLoc.X);
-                    _parent.NotifyDragCompleted();
 
                     if (_isMouseDown)
                     {
                         _parent._dragging = true;
+                    }
+                    else
+                    {
+                        _parent.NotifyDragCompleted();
                     }
                 }
             }
@@ -320,6 +326,7 @@ namespace RhinoPerspectiveMatch.UI
                 {
                     // Force Double Click execution
                     CancelSingleClickTimer();
+                    if (_isPendingSingleClick) _parent.NotifyDragCompleted();
                     _isPendingSingleClick = false;
                     _isMouseDown = false;
                     _parent._dragging = false;
@@ -354,6 +361,7 @@ namespace RhinoPerspectiveMatch.UI
                 base.OnMouseDoubleClick(e);
                 
                 CancelSingleClickTimer();
+                if (_isPendingSingleClick) _parent.NotifyDragCompleted();
                 _isPendingSingleClick = false;
                 _isMouseDown = false;
                 _parent._dragging = false;
