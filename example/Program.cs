@@ -67,8 +67,8 @@ public static class Host
             case "line":
                 var a = new Point3d(numbers[0], numbers[1], numbers[2]);
                 var b = new Point3d(numbers[3], numbers[4], numbers[5]);
-                Guid id = words[0] == "box" ? doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(a, b)))
-                    : words[0] == "mesh" ? doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(a, b)))
+                Guid id = words[0].Equals("box", StringComparison.OrdinalIgnoreCase) ? doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(a, b)))
+                    : words[0].Equals("mesh", StringComparison.OrdinalIgnoreCase) ? doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(a, b)))
                     : doc.Objects.AddCurve(new LineCurve(a, b));
                 Console.WriteLine(id);
                 break;

@@ -246,6 +246,9 @@ namespace RhinoPerspectiveMatch.Tests
             Run("click Project Textures\n" + mesh);
             Assert.Equal(8, ((Mesh)Doc.Objects.FindId(mesh).Geometry).TextureCoordinates.Count);
             Assert.Equal(Photo, Doc.Materials[Doc.Objects.FindId(mesh).Attributes.MaterialIndex].GetBitmapTexture().FileName);
+
+            Assert.IsType<Brep>(Doc.Objects.FindId(Guid.Parse(Run("Box 0 0 0 1 1 1").Trim())).Geometry);
+            Assert.IsType<Mesh>(Doc.Objects.FindId(Guid.Parse(Run("Mesh 0 0 0 1 1 1").Trim())).Geometry);
         }
 
         [Fact]
